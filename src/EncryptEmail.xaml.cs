@@ -30,8 +30,8 @@ namespace OutlookAddIn2
     /// </summary>
     public partial class EncryptEmail : Window
     {
-        private const string PARAM_REG_PATH = @"HKEY_CURRENT_USER\EvteTro";
-        private const string PARAM_URL = @"https://secure-mail.example";
+        internal const string PARAM_REG_PATH = @"HKEY_CURRENT_USER\EvteTro";
+        internal const string PARAM_URL = @"https://secure-mail.example";
         private string PARAM_API_KEY = "";
         private bool is_encrypting = false;
 
@@ -760,16 +760,7 @@ namespace OutlookAddIn2
         {
             byte[] cipherBytes = Convert.FromBase64String(encryptedText);
 
-            // PBKDF2 derives a 32-byte key, which gives Rijndael a 256-bit key with its default
-            // 128-bit block. The IV string must encode to exactly 16 ASCII bytes to match that
-            // block.
-            byte[] keyBytes = new Rfc2898DeriveBytes(PasswordHash, Encoding.ASCII.GetBytes(SaltKey)).GetBytes(32);
-            // With PaddingMode.None the ciphertext must be a whole number of 16-byte blocks. No
-            // padding is removed on read, which is why trailing NUL characters are trimmed from
-            // the result instead.
-            var symmetricKey = new RijndaelManaged() { Mode = System.Security.Cryptography.CipherMode.CBC, Padding = PaddingMode.None };
-
-            var decryptor = symmetricKey.CreateDecryptor(keyBytes, Encoding.ASCII.GetBytes(VIKey));
+            var decryptor = CreateTransform(false);
             var memoryStream = new MemoryStream(cipherBytes);
             var cryptoStream = new CryptoStream(memoryStream, decryptor, System.Security.Cryptography.CryptoStreamMode.Read);
             // Without padding the plaintext is never longer than the ciphertext, so a buffer of
@@ -782,6 +773,32 @@ namespace OutlookAddIn2
 
             return Encoding.UTF8.GetString(plainBytes, 0, decryptedCount).TrimEnd("\0".ToCharArray());
         }
+        //Encrypts the api key to store, the inverse of Decrypt
+        public static String Encrypt(String plainText)
+        {
+            // The text is zero-padded to whole 16-byte blocks, the NULs that Decrypt trims.
+            byte[] plainBytes = Encoding.UTF8.GetBytes(plainText);
+            Array.Resize(ref plainBytes, (plainBytes.Length + 15) / 16 * 16);
+
+            var encryptor = CreateTransform(true);
+            return Convert.ToBase64String(encryptor.TransformFinalBlock(plainBytes, 0, plainBytes.Length));
+        }
+
+        //the cipher that Encrypt and Decrypt share
+        private static ICryptoTransform CreateTransform(bool encrypt)
+        {
+            // PBKDF2 derives a 32-byte key, which gives Rijndael a 256-bit key with its default
+            // 128-bit block. The IV string must encode to exactly 16 ASCII bytes to match that
+            // block.
+            byte[] keyBytes = new Rfc2898DeriveBytes(PasswordHash, Encoding.ASCII.GetBytes(SaltKey)).GetBytes(32);
+            // With PaddingMode.None the ciphertext must be a whole number of 16-byte blocks. No
+            // padding is removed on read, which is why trailing NUL characters are trimmed from
+            // the result instead.
+            var symmetricKey = new RijndaelManaged() { Mode = System.Security.Cryptography.CipherMode.CBC, Padding = PaddingMode.None };
+
+            return encrypt ? symmetricKey.CreateEncryptor(keyBytes, Encoding.ASCII.GetBytes(VIKey)) : symmetricKey.CreateDecryptor(keyBytes, Encoding.ASCII.GetBytes(VIKey));
+        }
+
         private static readonly string PasswordHash = "PASSWORD_HASH_PLACEHOLDER";
         private static readonly string SaltKey = "SALT_KEY_PLACEHOLDER";
         private static readonly string VIKey = "IV_PLACEHOLDER16";
