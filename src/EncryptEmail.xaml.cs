@@ -773,6 +773,7 @@ namespace OutlookAddIn2
 
             return Encoding.UTF8.GetString(plainBytes, 0, decryptedCount).TrimEnd("\0".ToCharArray());
         }
+
         //Encrypts the api key to store, the inverse of Decrypt
         public static String Encrypt(String plainText)
         {
