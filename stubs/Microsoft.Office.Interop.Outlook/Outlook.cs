@@ -25,10 +25,10 @@ namespace Microsoft.Office.Interop.Outlook
     public interface MailItem
     {
         Recipients Recipients { get; }
-        string To { get; set; }
-        string CC { get; set; }
-        string BCC { get; set; }
-        string Subject { get; set; }
+        string To { get; }
+        string CC { get; }
+        string BCC { get; }
+        string Subject { get; }
         string HTMLBody { get; set; }
     }
 
