@@ -235,6 +235,7 @@ namespace OutlookAddIn2
                                 is_valid = false;
                             }
                         }
+                        To_email_address_string = To_email_address_string.TrimEnd('~');
                     }
                     else
                     {
@@ -313,10 +314,17 @@ namespace OutlookAddIn2
                     error_message += "Please set a password. \n";
                 }
 
-                if (password != "" && confirm_password != "" && password != confirm_password)
+                if (password != "" && password != confirm_password)
                 {
                     is_valid = false;
                     error_message += "Please make sure the passwords you entered match. \n";
+                }
+
+                //needs the days until expire in the add-in before sending an email, the box may be cleared
+                if (Expire_Textbox.Text == "")
+                {
+                    is_valid = false;
+                    error_message += "Please set the days until expire. \n";
                 }
 
                 if (is_valid == true)
@@ -530,14 +538,14 @@ namespace OutlookAddIn2
 
             // The fragment starts after the header plus the 33-character wrapper
             // "<HTML><BODY><!--StartFragment -->", so here it is 0000000138. The offsets count
-            // string characters.
+            // UTF-8 bytes, the encoding the HTML format is stored in on the clipboard.
             var startFragment = (plusOne + "<HTML><BODY><!--StartFragment -->").Length.ToString().PadLeft(10, '0');
-            var endFragment = (plusOne + "<HTML><BODY><!--StartFragment -->" + htmlBegin).Length.ToString().PadLeft(10, '0');
+            var endFragment = Encoding.UTF8.GetByteCount(plusOne + "<HTML><BODY><!--StartFragment -->" + htmlBegin).ToString().PadLeft(10, '0');
 
             htmlEnd = htmlEnd.Replace("aaaaaaaaaa", startHTML);
-            // EndHTML is the length of the whole string at this point. Swapping the first
+            // EndHTML is the UTF-8 length of the whole string at this point. Swapping the first
             // placeholder kept the length the same, so this is already the final length.
-            htmlEnd = htmlEnd.Replace("bbbbbbbbbb", htmlEnd.Length.ToString().PadLeft(10, '0'));
+            htmlEnd = htmlEnd.Replace("bbbbbbbbbb", Encoding.UTF8.GetByteCount(htmlEnd).ToString().PadLeft(10, '0'));
             htmlEnd = htmlEnd.Replace("cccccccccc", startFragment);
             htmlEnd = htmlEnd.Replace("dddddddddd", endFragment);
 
@@ -658,49 +666,59 @@ namespace OutlookAddIn2
             int current_progress = 0; //for the progress bar
             this.EncrypterProgress.Dispatcher.Invoke(() => EncrypterProgress.Value = current_progress, System.Windows.Threading.DispatcherPriority.Background);
             //This loos through each file in the list and uploads them to evtetro portal, then after they are uploaded it adds them to the file list box and presents the file in the talledex add-in dialog
-            foreach (string filePath in fileDialog.FileNames)
+            try
             {
-                using (MyWebClient client = new MyWebClient())
+                foreach (string filePath in fileDialog.FileNames)
                 {
-                    // The key and action travel in the query string while the file is posted. The
-                    // reply is decoded as ASCII and must hold "id" and "file_size".
-                    client.QueryString.Add("api_key", PARAM_API_KEY);
-                    client.QueryString.Add("action", "UploadFile");
-                    Uri uri = new Uri(PARAM_URL + "/API/OutlookAddIn");
-
-                    byte[] result = client.UploadFile(uri, filePath);
-
-                    //uploads the file and then returns a id and a title of the file that is uploaded into the list box
-                    JavaScriptSerializer oJS = new JavaScriptSerializer();
-                    Dictionary<string, string> o = oJS.Deserialize<Dictionary<string, string>>(Encoding.ASCII.GetString(result));
-                    if (o.ContainsKey("id"))
+                    using (MyWebClient client = new MyWebClient())
                     {
-                        string file_id = o["id"].ToString();
-                        string file_size = o["file_size"].ToString();
-                        files.Add(new FileItem { Title = System.IO.Path.GetFileName(filePath), id = file_id, size = file_size });
+                        // The key and action travel in the query string while the file is posted. The
+                        // reply is decoded as ASCII and must hold "id" and "file_size".
+                        client.QueryString.Add("api_key", PARAM_API_KEY);
+                        client.QueryString.Add("action", "UploadFile");
+                        Uri uri = new Uri(PARAM_URL + "/API/OutlookAddIn");
 
-                        // The list raises no change events, so ItemsSource is cleared and set to
-                        // the same list again to make the ListBox re-read it.
-                        this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.ItemsSource = null, System.Windows.Threading.DispatcherPriority.Background);
-                        this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.ItemsSource = files, System.Windows.Threading.DispatcherPriority.Background);
-                        this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.InvalidateArrange(), System.Windows.Threading.DispatcherPriority.Background);
-                        this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.UpdateLayout(), System.Windows.Threading.DispatcherPriority.Background);
+                        byte[] result = client.UploadFile(uri, filePath);
+
+                        //uploads the file and then returns a id and a title of the file that is uploaded into the list box
+                        JavaScriptSerializer oJS = new JavaScriptSerializer();
+                        Dictionary<string, string> o = oJS.Deserialize<Dictionary<string, string>>(Encoding.ASCII.GetString(result));
+                        if (o.ContainsKey("id"))
+                        {
+                            string file_id = o["id"].ToString();
+                            string file_size = o["file_size"].ToString();
+                            files.Add(new FileItem { Title = System.IO.Path.GetFileName(filePath), id = file_id, size = file_size });
+
+                            // The list raises no change events, so ItemsSource is cleared and set to
+                            // the same list again to make the ListBox re-read it.
+                            this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.ItemsSource = null, System.Windows.Threading.DispatcherPriority.Background);
+                            this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.ItemsSource = files, System.Windows.Threading.DispatcherPriority.Background);
+                            this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.InvalidateArrange(), System.Windows.Threading.DispatcherPriority.Background);
+                            this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.UpdateLayout(), System.Windows.Threading.DispatcherPriority.Background);
+                        }
+                        else
+                        {
+                            throw new InvalidOperationException("The file could not be uploaded.");
+                        }
                     }
-                    else
-                    {
-                        throw new InvalidOperationException("The file could not be uploaded.");
-                    }
+
+                    this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.ItemsSource = null, System.Windows.Threading.DispatcherPriority.Background);
+                    this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.ItemsSource = files, System.Windows.Threading.DispatcherPriority.Background);
+                    this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.InvalidateArrange(), System.Windows.Threading.DispatcherPriority.Background);
+                    this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.UpdateLayout(), System.Windows.Threading.DispatcherPriority.Background);
+
+                    // The bar moves one step after each file, and the overlay is hidden only after the
+                    // last one.
+                    current_progress += file_progress_total;
+                    this.EncrypterProgress.Dispatcher.Invoke(() => EncrypterProgress.Value = current_progress, System.Windows.Threading.DispatcherPriority.Background);
                 }
-
-                this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.ItemsSource = null, System.Windows.Threading.DispatcherPriority.Background);
-                this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.ItemsSource = files, System.Windows.Threading.DispatcherPriority.Background);
-                this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.InvalidateArrange(), System.Windows.Threading.DispatcherPriority.Background);
-                this.File_List_Box.Dispatcher.Invoke(() => File_List_Box.UpdateLayout(), System.Windows.Threading.DispatcherPriority.Background);
-
-                // The bar moves one step after each file, and the overlay is hidden only after the
-                // last one.
-                current_progress += file_progress_total;
-                this.EncrypterProgress.Dispatcher.Invoke(() => EncrypterProgress.Value = current_progress, System.Windows.Threading.DispatcherPriority.Background);
+            }
+            catch (Exception err)
+            {
+                // A failed upload or a reply without an id stops the loop. The files uploaded so far
+                // stay in the list, and the lines below unlock the encrypt button again.
+                WriteToErrorLog(err.ToString(), "Upload Error");
+                System.Windows.Forms.MessageBox.Show("Error, Please contact support @ support@secure-mail.example");
             }
 
             this.EncryptingController.Dispatcher.Invoke(() => EncryptingController.Visibility = Visibility.Collapsed, System.Windows.Threading.DispatcherPriority.Background);
@@ -716,8 +734,18 @@ namespace OutlookAddIn2
             Button b = e.OriginalSource as Button;
             string id = b.DataContext.ToString();
 
-            // The server delete happens first. If it throws, the local list is left unchanged.
-            DeleteFile(id);
+            // The server delete happens first. If it fails, the error is shown and the local list
+            // is left unchanged.
+            try
+            {
+                DeleteFile(id);
+            }
+            catch (Exception err)
+            {
+                WriteToErrorLog(err.ToString(), "Delete Error");
+                System.Windows.Forms.MessageBox.Show("Error, Please contact support @ support@secure-mail.example");
+                return;
+            }
 
 
 
@@ -824,10 +852,18 @@ namespace OutlookAddIn2
         private void AppExit_Click(object sender, RoutedEventArgs e)
         {
             // Exit deletes every upload from the server before closing the window. Logout does
-            // not.
-            foreach(var file in files)
+            // not. A failed delete is shown, and the window still closes.
+            try
             {
-                DeleteFile(file.id);
+                foreach(var file in files)
+                {
+                    DeleteFile(file.id);
+                }
+            }
+            catch (Exception err)
+            {
+                WriteToErrorLog(err.ToString(), "Delete Error");
+                System.Windows.Forms.MessageBox.Show("Error, Please contact support @ support@secure-mail.example");
             }
             this.Close();
         }
@@ -845,115 +881,126 @@ namespace OutlookAddIn2
         {
             if (User_Last_Password_Check.IsChecked == true)
             {
-                bool goodToGo = true;
-                String errorMessage = "";
-                //get the information required
-
-                Inspector inspector = Globals.ThisAddIn.Application.ActiveInspector();
-                MailItem item = inspector.CurrentItem;
-
-                var recipients = item.Recipients;
-
-                String To_email_address_string = "";
-
-                String ToEm = item.To;
-
-                // Only To recipients count here, matched by display name as in the encrypt
-                // handler.
-                foreach (Recipient recipient in recipients)
+                try
                 {
-                    Outlook.PropertyAccessor pa = recipient.PropertyAccessor;
+                    bool goodToGo = true;
+                    String errorMessage = "";
+                    //get the information required
 
-                    string SMTPAddress = pa.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
+                    Inspector inspector = Globals.ThisAddIn.Application.ActiveInspector();
+                    MailItem item = inspector.CurrentItem;
 
-                    if (ToEm.Contains(recipient.Name))
+                    var recipients = item.Recipients;
+
+                    String To_email_address_string = "";
+
+                    String ToEm = item.To;
+
+                    // Only To recipients count here, matched by display name as in the encrypt
+                    // handler.
+                    foreach (Recipient recipient in recipients)
                     {
-                        To_email_address_string = To_email_address_string + SMTPAddress + "~";
+                        Outlook.PropertyAccessor pa = recipient.PropertyAccessor;
+
+                        string SMTPAddress = pa.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x39FE001E").ToString();
+
+                        if (ToEm.Contains(recipient.Name))
+                        {
+                            To_email_address_string = To_email_address_string + SMTPAddress + "~";
+                        }
                     }
-                }
                 
 
-                if(To_email_address_string.Length > 0)
-                {
-                    To_email_address_string = To_email_address_string.Remove(To_email_address_string.Length - 1);
-                }
-
-                //checks to make sure only 1 email address is there
-                if (To_email_address_string.Contains("~"))
-                {
-                    goodToGo = false;
-                    errorMessage += "Use Last Password can only be used when sending to a single email address. \n";
-                }
-
-                if(To_email_address_string.Length == 0)
-                {
-                    goodToGo = false;
-                    errorMessage += "You must set the emails in outlook before checking this off. \n";
-                }
-
-                if (goodToGo == true)
-                {
-
-                    var values = new Dictionary<string, string>
-                {
-                    { "action", "UseLastPassword" },
-                    { "api_key", PARAM_API_KEY },
-                    { "email", To_email_address_string }
-                };
-
-                var content = new FormUrlEncodedContent(values);
-                var client = new HttpClient();
-                var response = client.PostAsync(PARAM_URL + "/API/OutlookAddIn", content).Result;
-                if (response.StatusCode != System.Net.HttpStatusCode.OK)
-                {
-                    Console.WriteLine("Some went wrong");
-                    throw new HttpRequestException("Unexpected response status: " + response.StatusCode);
-                }
-
-                var responseReader = response.Content.ReadAsStringAsync();
-                    String responseString = responseReader.Result;
-                    JavaScriptSerializer oJS = new JavaScriptSerializer();
-
-                    dynamic responseObj;
-                    try
+                    if(To_email_address_string.Length > 0)
                     {
-                        responseObj = JsonConvert.DeserializeObject(responseString);
-                        Hint_Textbox.Text = Convert.ToString(responseObj.password_hint);
-
-                        // The filler only needs to be non-empty and the same in both boxes to pass
-                        // the encrypt checks. Its length comes from the server's password_length,
-                        // and use_last_password is sent alongside it.
-                        String password = RandomString(Convert.ToInt32(responseObj.password_length));
-
-                        Password_Textbox.Password = password;
-                        Confirm_Password_Textbox.Password = password;
-
-                        // The boxes are disabled so the generated filler cannot be edited while
-                        // the option is checked.
-                        Password_Textbox.IsEnabled = false;
-                        Confirm_Password_Textbox.IsEnabled = false;
+                        To_email_address_string = To_email_address_string.Remove(To_email_address_string.Length - 1);
                     }
-                    catch (Exception err)
+
+                    //checks to make sure only 1 email address is there
+                    if (To_email_address_string.Contains("~"))
                     {
-                        // Any failure parsing the reply or reading its fields clears hint and
-                        // password, re-enables the boxes and unchecks the option.
-                        System.Windows.MessageBox.Show("Unable to find a last password, please make sure you have sent an email to this address before.");
+                        goodToGo = false;
+                        errorMessage += "Use Last Password can only be used when sending to a single email address. \n";
+                    }
 
-                        Hint_Textbox.Text = "";
-                        Password_Textbox.Password = "";
-                        Confirm_Password_Textbox.Password = "";
+                    if(To_email_address_string.Length == 0)
+                    {
+                        goodToGo = false;
+                        errorMessage += "You must set the emails in outlook before checking this off. \n";
+                    }
 
-                        Password_Textbox.IsEnabled = true;
-                        Confirm_Password_Textbox.IsEnabled = true;
+                    if (goodToGo == true)
+                    {
 
+                        var values = new Dictionary<string, string>
+                    {
+                        { "action", "UseLastPassword" },
+                        { "api_key", PARAM_API_KEY },
+                        { "email", To_email_address_string }
+                    };
+
+                    var content = new FormUrlEncodedContent(values);
+                    var client = new HttpClient();
+                    var response = client.PostAsync(PARAM_URL + "/API/OutlookAddIn", content).Result;
+                    if (response.StatusCode != System.Net.HttpStatusCode.OK)
+                    {
+                        Console.WriteLine("Some went wrong");
+                        throw new HttpRequestException("Unexpected response status: " + response.StatusCode);
+                    }
+
+                    var responseReader = response.Content.ReadAsStringAsync();
+                        String responseString = responseReader.Result;
+                        JavaScriptSerializer oJS = new JavaScriptSerializer();
+
+                        dynamic responseObj;
+                        try
+                        {
+                            responseObj = JsonConvert.DeserializeObject(responseString);
+                            Hint_Textbox.Text = Convert.ToString(responseObj.password_hint);
+
+                            // The filler only needs to be non-empty and the same in both boxes to pass
+                            // the encrypt checks. Its length comes from the server's password_length,
+                            // and use_last_password is sent alongside it.
+                            String password = RandomString(Convert.ToInt32(responseObj.password_length));
+
+                            Password_Textbox.Password = password;
+                            Confirm_Password_Textbox.Password = password;
+
+                            // The boxes are disabled so the generated filler cannot be edited while
+                            // the option is checked.
+                            Password_Textbox.IsEnabled = false;
+                            Confirm_Password_Textbox.IsEnabled = false;
+                        }
+                        catch (Exception err)
+                        {
+                            // Any failure parsing the reply or reading its fields clears hint and
+                            // password, re-enables the boxes and unchecks the option.
+                            System.Windows.MessageBox.Show("Unable to find a last password, please make sure you have sent an email to this address before.");
+
+                            Hint_Textbox.Text = "";
+                            Password_Textbox.Password = "";
+                            Confirm_Password_Textbox.Password = "";
+
+                            Password_Textbox.IsEnabled = true;
+                            Confirm_Password_Textbox.IsEnabled = true;
+
+                            User_Last_Password_Check.IsChecked = false;
+                        }
+                    }
+                    else
+                    {
+                        System.Windows.MessageBox.Show(errorMessage);
                         User_Last_Password_Check.IsChecked = false;
+                        return;
                     }
                 }
-                else
+                catch (Exception err)
                 {
-                    System.Windows.MessageBox.Show(errorMessage);
+                    // The recipients could not be read or the server could not be asked, so the option
+                    // is unchecked and the boxes are left as they are.
+                    WriteToErrorLog(err.ToString(), "Last Password Error");
+                    System.Windows.Forms.MessageBox.Show("Error, Please contact support @ support@secure-mail.example");
                     User_Last_Password_Check.IsChecked = false;
-                    return;
                 }
             }
 
