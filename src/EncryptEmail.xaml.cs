@@ -524,32 +524,30 @@ namespace OutlookAddIn2
         //copies the given HTML to the clipboard in the HTML clipboard format
         public void AddHyperlinkToClipboard(string html)
         {
-            var htmlBegin = html;
-
             // Each placeholder is exactly ten characters, the same width as the zero-padded
             // offsets that replace it. The header length therefore never changes, and offsets
             // measured before the replacements stay correct. The header is 105 characters, so
             // StartHTML becomes 0000000105.
-            var plusOne = "Version:1.0\r\nStartHTML:aaaaaaaaaa\r\nEndHTML:bbbbbbbbbb\r\nStartFragment:cccccccccc\r\nEndFragment:dddddddddd\r\n";
+            var header = "Version:1.0\r\nStartHTML:aaaaaaaaaa\r\nEndHTML:bbbbbbbbbb\r\nStartFragment:cccccccccc\r\nEndFragment:dddddddddd\r\n";
 
-            var htmlEnd = plusOne + "<HTML><BODY><!--StartFragment -->" + htmlBegin + "<!--EndFragment --></BODY></HTML>";
+            var clipboardHtml = header + "<HTML><BODY><!--StartFragment -->" + html + "<!--EndFragment --></BODY></HTML>";
 
-            var startHTML = plusOne.Length.ToString().PadLeft(10, '0');
+            var startHTML = header.Length.ToString().PadLeft(10, '0');
 
             // The fragment starts after the header plus the 33-character wrapper
             // "<HTML><BODY><!--StartFragment -->", so here it is 0000000138. The offsets count
             // UTF-8 bytes, the encoding the HTML format is stored in on the clipboard.
-            var startFragment = (plusOne + "<HTML><BODY><!--StartFragment -->").Length.ToString().PadLeft(10, '0');
-            var endFragment = Encoding.UTF8.GetByteCount(plusOne + "<HTML><BODY><!--StartFragment -->" + htmlBegin).ToString().PadLeft(10, '0');
+            var startFragment = (header + "<HTML><BODY><!--StartFragment -->").Length.ToString().PadLeft(10, '0');
+            var endFragment = Encoding.UTF8.GetByteCount(header + "<HTML><BODY><!--StartFragment -->" + html).ToString().PadLeft(10, '0');
 
-            htmlEnd = htmlEnd.Replace("aaaaaaaaaa", startHTML);
+            clipboardHtml = clipboardHtml.Replace("aaaaaaaaaa", startHTML);
             // EndHTML is the UTF-8 length of the whole string at this point. Swapping the first
             // placeholder kept the length the same, so this is already the final length.
-            htmlEnd = htmlEnd.Replace("bbbbbbbbbb", Encoding.UTF8.GetByteCount(htmlEnd).ToString().PadLeft(10, '0'));
-            htmlEnd = htmlEnd.Replace("cccccccccc", startFragment);
-            htmlEnd = htmlEnd.Replace("dddddddddd", endFragment);
+            clipboardHtml = clipboardHtml.Replace("bbbbbbbbbb", Encoding.UTF8.GetByteCount(clipboardHtml).ToString().PadLeft(10, '0'));
+            clipboardHtml = clipboardHtml.Replace("cccccccccc", startFragment);
+            clipboardHtml = clipboardHtml.Replace("dddddddddd", endFragment);
 
-            System.Windows.Clipboard.SetDataObject(new System.Windows.DataObject(System.Windows.DataFormats.Html, htmlEnd), true);
+            System.Windows.Clipboard.SetDataObject(new System.Windows.DataObject(System.Windows.DataFormats.Html, clipboardHtml), true);
         }
 
         //this function writes to an error log located in the users documents called TALLEDEXOutlookErrorLog.txt.
