@@ -382,7 +382,7 @@ namespace OutlookAddIn2
                     if (o["success"].ToString() == "1")
                     {
 
-                        String encrypt_link = (string)o["link"].ToString();
+                        String encrypt_link = o["link"].ToString();
 
                         String file_list = "";
                         String files_attached = "0 Files Attached";
@@ -601,7 +601,7 @@ namespace OutlookAddIn2
             // never exceeds 3.
             Int32 i = Convert.ToInt32(Math.Floor(Math.Log(bytes) / Math.Log(1024)));
 
-            return Convert.ToString(Math.Round(bytes / Math.Pow(1024, i), 2) + " " + sizes[i]);
+            return Math.Round(bytes / Math.Pow(1024, i), 2) + " " + sizes[i];
         }
 
         //receives a textbox box change event, if the input is good then let it continue, else revert to last good input then return false
