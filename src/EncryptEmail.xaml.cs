@@ -52,7 +52,7 @@ namespace OutlookAddIn2
             // If the stored value is not valid base-64 or fails to decrypt, the exception is
             // dropped and the key keeps the raw registry value.
             try { PARAM_API_KEY = Decrypt(PARAM_API_KEY); }
-            catch (Exception err) { }
+            catch (Exception) { }
 
             InitializeComponent();
 
@@ -368,8 +368,7 @@ namespace OutlookAddIn2
                         throw new HttpRequestException("Unexpected response status: " + response.StatusCode);
                     }
 
-                    var responseReader = response.Content.ReadAsStringAsync();
-                    String responseString = responseReader.Result;
+                    String responseString = response.Content.ReadAsStringAsync().Result;
 
                     WriteToErrorLog(responseString, "Response, No Error");
 
@@ -774,8 +773,7 @@ namespace OutlookAddIn2
                 throw new HttpRequestException("Unexpected response status: " + response.StatusCode);
             }
 
-            var responseReader = response.Content.ReadAsStringAsync();
-            String responseString = responseReader.Result;
+            String responseString = response.Content.ReadAsStringAsync().Result;
             JavaScriptSerializer oJS = new JavaScriptSerializer();
             Dictionary<string, string> o = oJS.Deserialize<Dictionary<string, string>>(responseString);
         }
@@ -946,9 +944,7 @@ namespace OutlookAddIn2
                         throw new HttpRequestException("Unexpected response status: " + response.StatusCode);
                     }
 
-                    var responseReader = response.Content.ReadAsStringAsync();
-                        String responseString = responseReader.Result;
-                        JavaScriptSerializer oJS = new JavaScriptSerializer();
+                    String responseString = response.Content.ReadAsStringAsync().Result;
 
                         dynamic responseObj;
                         try
@@ -969,7 +965,7 @@ namespace OutlookAddIn2
                             Password_Textbox.IsEnabled = false;
                             Confirm_Password_Textbox.IsEnabled = false;
                         }
-                        catch (Exception err)
+                        catch (Exception)
                         {
                             // Any failure parsing the reply or reading its fields clears hint and
                             // password, re-enables the boxes and unchecks the option.
